@@ -29,5 +29,15 @@ namespace CMemberCash.Entity
         /// 版本文件地址
         /// </summary>
         public string VM_VersionUrl { get; set; }
+
+        /// <summary>
+        /// 壳更新包的MD5
+        /// </summary>
+        public string VM_MD5 { get; set; }
+
+        /// <summary>
+        /// 壳更新方式：0 下次启动自动安装，1 询问后安装
+        /// </summary>
+        public int? VM_UpdateMechanism { get; set; }
     }
 }

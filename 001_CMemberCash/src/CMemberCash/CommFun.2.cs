@@ -11,24 +11,8 @@ using System.Windows.Forms;
 
 namespace CMemberCash
 {
-    public class CommFun
+    public partial class CommFun
     {
-        #region 单体模式
-        /// <summary>
-        /// Created eagerly, so Instance() always returns this object. The constructor is still
-        /// public, so separate instances can exist.
-        /// </summary>
-        private static CommFun _instance = new CommFun();
-        public static CommFun Instance()
-        {
-            if (_instance == null)
-            {
-                _instance = new CommFun();
-            }
-            return _instance;
-        }
-        #endregion
-
         /// <summary>
         /// POST提交请求
         /// </summary>
@@ -105,105 +89,6 @@ namespace CMemberCash
                 throw;
             }
         }
-        /// <summary>
-        /// POST提交请求（捕获异常处理）
-        /// </summary>
-        /// <param name="strUrl">请求地址</param>
-        /// <param name="param">参数对象（格式自行解析）</param>
-        /// <returns></returns>
-        public WebResult PostRequest(string strUrl, object param)
-        {
-            if (string.IsNullOrEmpty(strUrl))
-            {
-                throw new Exception("参数strUrl不能为空");
-            }
-            // This default is what callers get on any failure, so they must test success or code
-            // "444". Only an empty URL throws.
-            WebResult res = new WebResult()
-            {
-                success = false,
-                msg = "请求失败",
-                data = null,
-                code = "444"
-            };
-            /*报错解决方案
-             *The request was aborted: Could not create SSL/TLS secure channel.*/
-
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            //创建Http对象
-            HttpClient client = new HttpClient();
-            HttpResponseMessage res2 = null;
-            try
-            {
-                StringContent content = null;
-                // A null param posts with no body.
-                if (param != null)
-                {
-                    content = new StringContent(param.ToJson(), Encoding.UTF8, "application/json");
-                }
-                // .Result blocks the calling thread and wraps failures in AggregateException,
-                // which is caught below. A non-2xx status does not throw; its body is still
-                // parsed.
-                res2 = client.PostAsync(strUrl, content).Result;
-                var result = res2.Content.ReadAsStringAsync().Result;
-
-                res = result.ToObject<WebResult>();
-
-                return res;
-            }
-            catch (Exception ex)
-            {
-                // ToJson on a null param returns null, which formats as empty.
-                string outMsg = string.Format("API请求失败。地址：{0}，参数：{1}", strUrl, param.ToJson());
-                this.Error(outMsg, ex);
-                return res;
-            }
-            finally
-            {
-                // Both objects are disposed on success and failure alike, after the return value
-                // is fixed.
-                if (res2 != null)
-                {
-                    res2.Dispose();
-                }
-                client.Dispose();
-            }
-        }
-
-        #region 操作配置文件
-        /// <summary>
-        /// 设置配置文件
-        /// </summary>
-        /// <param name="key"></param>
-        /// <param name="value"></param>
-        public void SetConfig(string key, string value)
-        {
-            System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-
-            // A missing key is added rather than failing.
-            if (config.AppSettings.Settings[key] != null)
-                config.AppSettings.Settings[key].Value = value;
-            else
-                config.AppSettings.Settings.Add(key, value);
-            // Writes the exe's .config file next to the executable. Modified mode saves only
-            // changed settings.
-            config.Save(ConfigurationSaveMode.Modified);
-            // Without this refresh, GetConfig would keep returning the cached value until restart.
-            ConfigurationManager.RefreshSection("appSettings");
-        }
-        /// <summary>
-        /// 获取配置内容
-        /// </summary>
-        /// <param name="key"></param>
-        /// <returns></returns>
-        public string GetConfig(string key)
-        {
-            // Null when the key is absent.
-            string ss = ConfigurationManager.AppSettings[key];
-            return ss;
-        }
-        #endregion
-
         #region XML序列化
 
 
@@ -272,33 +157,5 @@ namespace CMemberCash
         }
         #endregion
 
-        #region 文件形式的日志记录
-
-        public void Error(Exception ex)
-        {
-            // The log sits beside the executable and is only ever appended to; nothing here trims
-            // it.
-            string pathFileName = Application.StartupPath + "\\A_Error.txt";
-            string outMsg = "\r\n\r\n时间:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-
-            // A null exception logs an empty error text.
-            outMsg += "\r\n错误：" + ex.GetAllMessage();
-            System.IO.File.AppendAllText(pathFileName, outMsg);
-        }
-        public void Error(string msg, Exception ex)
-        {
-            string pathFileName = Application.StartupPath + "\\A_Error.txt";
-            string outMsg = "\r\n\r\n时间:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  描述:" + msg;
-
-            outMsg += "\r\n错误：" + ex.GetAllMessage();
-            System.IO.File.AppendAllText(pathFileName, outMsg);
-        }
-        public void Info(string msg)
-        {
-            string pathFileName = Application.StartupPath + "\\A_Info.txt";
-            string outMsg = "\r\n时间:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  描述:" + msg;
-            System.IO.File.AppendAllText(pathFileName, outMsg);
-        }
-        #endregion
     }
 }

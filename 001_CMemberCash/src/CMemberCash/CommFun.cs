@@ -13,7 +13,7 @@ namespace CMemberCash
     /// <summary>
     /// 公共功能类
     /// </summary>
-    public class CommFun
+    public partial class CommFun
     {
         private static CommFun _instance = new CommFun();
 

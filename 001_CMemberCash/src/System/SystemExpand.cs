@@ -4,7 +4,7 @@ using Newtonsoft.Json.Converters;
 
 namespace System
 {
-    public static class SystemExpand
+    public static partial class SystemExpand
     {
         public static string ToJson(this object obj)
         {

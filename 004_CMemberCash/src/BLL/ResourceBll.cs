@@ -29,7 +29,7 @@ namespace CMemberCash.BLL
         /// <summary>
         /// 更新应用资源
         /// </summary>
-        public int Update(List<VersionInfo> dataList, Label reLabel)
+        public int Update(List<VersionInfo> dataList, Action<string> reLabel)
         {
             try
             {
@@ -40,7 +40,7 @@ namespace CMemberCash.BLL
                 for (int i = 0; i < count; i++)
                 {
                     var l = dataList[i];
-                    reLabel.Text = string.Format("下载资源{0}/{1}，正在下载{2}.zip", i + 1, count, l.VM_Version);
+                    reLabel?.Invoke(string.Format("下载资源{0}/{1}，正在下载{2}.zip", i + 1, count, l.VM_Version));
                     
                     string fileName = l.VM_VersionUrl.Substring(l.VM_VersionUrl.LastIndexOf("/") + 1);
                     
@@ -85,7 +85,7 @@ namespace CMemberCash.BLL
                     j++;
 
                 }
-                reLabel.Text = string.Format("更新成功");
+                reLabel?.Invoke(string.Format("更新成功"));
                 return count;
             }
             catch (Exception ex)
@@ -177,7 +177,7 @@ namespace CMemberCash.BLL
         /// <param name="rsCount"></param>
         /// <param name="i"></param>
         /// <returns></returns>
-        private bool MoveToDirectory(string fileName, Label reLabel, int i, int rsCount)
+        private bool MoveToDirectory(string fileName, Action<string> reLabel, int i, int rsCount)
         {
             try
             {
@@ -191,7 +191,7 @@ namespace CMemberCash.BLL
                     int startIndex = item.Length - 20;
                     if (startIndex <= 0) startIndex = 0;
                     string strFile = item.Substring(startIndex);
-                    reLabel.Text = string.Format("更新资源{0}/{1}，文件C:\\...{2}", i, rsCount, strFile);
+                    reLabel?.Invoke(string.Format("更新资源{0}/{1}，文件C:\\...{2}", i, rsCount, strFile));
 
                     string startFile = item;
                     string destFile = startFile.Replace("wwwroot" + fileName, "wwwroot");

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using CMemberCash.Common;
 using CMemberCash.Entity;
 
 namespace CMemberCash.BLL

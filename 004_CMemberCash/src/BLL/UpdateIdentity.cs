@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
-using CMemberCash.Common;
 
 namespace CMemberCash.BLL
 {

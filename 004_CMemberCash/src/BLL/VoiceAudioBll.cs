@@ -1,4 +1,3 @@
-using CMemberCash.Common;
 using CMemberCash.Entity;
 using System;
 using System.Collections.Generic;

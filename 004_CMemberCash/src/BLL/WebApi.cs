@@ -1,4 +1,3 @@
-using CefSharp.DevTools.Runtime;
 using CMemberCash.Entity;
 using System;
 using System.Collections.Generic;
@@ -51,6 +50,44 @@ namespace CMemberCash.BLL
             {
                 var data = new { strVersion = strVersion, moneyType = 2 };
                 string url = domainCTMoney + "/api/WinFormApi/UpdateCount";
+                var result = CommFun.Instance().PostRequest(url, data);
+            });
+        }
+        /// <summary>
+        /// 获取壳更新包列表
+        /// </summary>
+        /// <returns></returns>
+        public static List<VersionInfo> GetShellPackageList()
+        {
+            try
+            {
+                var data = UpdateIdentity.BuildRequestBody(UpdateIdentity.ReadShellVersion());
+
+                string url = domainCTMoney + "/api/WinFormApi/GetShellPackageList";
+                var result = CommFun.Instance().PostRequest(url, data);
+                if (!result.success)
+                {
+                    throw new Exception(url + "请求失败," + result.msg);
+                }
+                if (result.data != null)
+                {
+                    return result.data.ToString().ToObject<List<VersionInfo>>();
+                }
+                return new List<VersionInfo>();
+            }
+            catch (Exception ex)
+            {
+                CommFun.Instance().Error("WebApi失败", ex);
+                throw ex;
+            }
+        }
+        public static void UpdateShellCount(string strVersion)
+        {
+            //更新壳下载数量
+            Task.Run(() =>
+            {
+                var data = new { strVersion = strVersion, moneyType = 2 };
+                string url = domainCTMoney + "/api/WinFormApi/UpdateShellCount";
                 var result = CommFun.Instance().PostRequest(url, data);
             });
         }

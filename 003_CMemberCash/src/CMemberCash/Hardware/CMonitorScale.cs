@@ -305,47 +305,6 @@ namespace CMemberCash.Hardware
             return res.ToJson();
         }
 
-        //初始化消息客户端
-        public string initMsgClient2(string IP, string UM_GID, string SM_GID, int MaxCount = 20)
-        {
-            WebResult res = new WebResult();
-            try
-            {
-                // Reports success once a connect has started, not once it has completed, since
-                // ConnectMqttServer does not await and catches its own errors.
-                Drasavan.CSmartDevice.BLL.MqttClient_Core.ConnectMqttServer(IP, UM_GID, SM_GID, browser, MaxCount);
-
-                res.success = true;
-                res.data = 1;
-            }
-            catch (Exception ex)
-            {
-                res.success = false;
-                res.msg = "初始化消息客户端失败：" + ex.Message;
-            }
-
-            return res.ToJson();
-        }
-
-        //发送消息到服务器
-        public string sendMsgToLot(string msg)
-        {
-            WebResult res = new WebResult();
-            try
-            {
-                bool result = Drasavan.CSmartDevice.BLL.MqttClient_Core.SendMsg_TO_LOT(msg);
-                res.success = result;
-                res.data = 1;
-            }
-            catch (Exception ex)
-            {
-                res.success = false;
-                res.msg = "发送消息失败：" + ex.Message;
-            }
-
-            return res.ToJson();
-        }
-
         public void fromClose()
         {
             Application.Exit();

@@ -83,22 +83,22 @@ namespace CMemberCash.Hardware
                 switch (dispiayType)
                 {
                     case "Clear":
-                        type = CDispiayType.CLEAR;
+                        type = CDispiayType.Clear;
                         break;
                     case "Price":
-                        type = CDispiayType.PRICE;
+                        type = CDispiayType.Price;
                         break;
                     case "Total":
-                        type = CDispiayType.TOTAL;
+                        type = CDispiayType.Total;
                         break;
                     case "Recive":
-                        type = CDispiayType.RECIVE;
+                        type = CDispiayType.Recive;
                         break;
                     case "Change":
-                        type = CDispiayType.CHANGE;
+                        type = CDispiayType.Change;
                         break;
                     default:
-                        type = CDispiayType.CLEAR;
+                        type = CDispiayType.Clear;
                         break;
                 }
 
