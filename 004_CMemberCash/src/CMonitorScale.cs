@@ -334,9 +334,9 @@ namespace CMemberCash
                 {
                     return;
                 }
-                // Takes the last 4 or 5 consecutive digits at the end of the reading. For example,
-                // "+ 01250" gives "01250", which is 1250 / 1000 = 1.25 sent to the page.
-                string res = Regex.Match(stringData, @"\d{4,5}(?=[\d\D]{0}$)").Value;
+                // Takes the last 4 or 5 consecutive digits at the end of the reading, line end trimmed.
+                // For example, "+ 01250\r\n" gives "01250", which is 1250 / 1000 = 1.25 sent to the page.
+                string res = Regex.Match(stringData.Trim(), @"\d{4,5}(?=[\d\D]{0}$)").Value;
                 if (string.IsNullOrEmpty(res.Trim())) { return; }
                 // Only the exact text "0000" is dropped. "00000" passes through as 0.
                 if (res == "0000") { return; }

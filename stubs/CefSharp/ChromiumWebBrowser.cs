@@ -2,7 +2,7 @@
 // browser's part without a renderer. Navigation passes through RequestHandler, page calls
 // (ExecuteScriptAsync) are written as "page: ..." lines on standard output and drawn, and a
 // console (RunConsoleLine, fed from standard input) plays the page's script: it calls the bound
-// objects and sends fetch() requests through the resource handlers.
+// objects, sends fetch() requests through the resource handlers and navigates (location.assign).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -237,6 +237,12 @@ namespace CefSharp.WinForms
             {
                 var reader = new JsonTextReader(new StringReader("[" + m.Groups[3].Value + "]")) { DateParseHandling = DateParseHandling.None };
                 var args = (JArray)JToken.ReadFrom(reader);
+                if (m.Groups[1].Value == "location" && m.Groups[2].Value == "assign")
+                {
+                    // The page navigates its main frame.
+                    LoadUrl((string)args[0]);
+                    return "location: " + Address;
+                }
                 if (m.Groups[1].Success)
                 {
                     return CallBound(m.Groups[1].Value, m.Groups[2].Value, args);

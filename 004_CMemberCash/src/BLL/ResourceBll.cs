@@ -195,7 +195,7 @@ namespace CMemberCash.BLL
 
                     string startFile = item;
                     string destFile = startFile.Replace("wwwroot" + fileName, "wwwroot");
-                    string destFileDir = destFile.Substring(0, destFile.LastIndexOf("\\") + 1);
+                    string destFileDir = Path.GetDirectoryName(destFile);
                     if (!Directory.Exists(destFileDir))
                     {
                         Directory.CreateDirectory(destFileDir);
