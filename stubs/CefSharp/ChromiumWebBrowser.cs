@@ -22,13 +22,7 @@ namespace CefSharp
     /// <summary>The objects the page's script can call, by name.</summary>
     public class JavascriptObjectRepository
     {
-        private readonly WinForms.ChromiumWebBrowser _owner;
         private readonly Dictionary<string, object> _objects = new Dictionary<string, object>();
-
-        internal JavascriptObjectRepository(WinForms.ChromiumWebBrowser owner)
-        {
-            _owner = owner;
-        }
 
         public void Register(string name, object objectToBind, bool isAsync = false)
         {
@@ -36,7 +30,11 @@ namespace CefSharp
             {
                 _objects[name] = objectToBind;
             }
-            _owner.StartConsoleReader();
+        }
+
+        internal bool IsEmpty
+        {
+            get { lock (_objects) { return _objects.Count == 0; } }
         }
 
         internal object Find(string name)
@@ -71,7 +69,7 @@ namespace CefSharp.WinForms
         {
             _initialUrl = address;
             _browser = new Browser(this);
-            JavascriptObjectRepository = new JavascriptObjectRepository(this);
+            JavascriptObjectRepository = new JavascriptObjectRepository();
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
             BackColor = Color.White;
         }
@@ -117,6 +115,11 @@ namespace CefSharp.WinForms
             if (_initialUrl != null)
             {
                 LoadUrl(_initialUrl);
+            }
+            // The page's script runs once the page is there.
+            if (!JavascriptObjectRepository.IsEmpty)
+            {
+                StartConsoleReader();
             }
         }
 
