@@ -61,7 +61,7 @@ namespace CMemberCash.BLL
         {
             try
             {
-                var data = UpdateIdentity.BuildRequestBody(UpdateIdentity.ReadShellVersion());
+                var data = UpdateIdentity.BuildRequestBody(UpdateService.Instance().ReadResourceVersion());
 
                 string url = domainCTMoney + "/api/WinFormApi/GetShellPackageList";
                 var result = CommFun.Instance().PostRequest(url, data);
