@@ -39,15 +39,15 @@ namespace CMemberCash
                 payload = System.Text.Encoding.UTF8.GetBytes(param.ToJson());
                 // Must be set before GetRequestStream and must equal the number of bytes written.
                 webRequest.ContentLength = payload.Length;
+                // ServicePointManager is process-wide, so this affects every later connection in
+                // the application. Set before GetRequestStream, which opens the connection.
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;  // 关键点
                 //写入 Byte 类型   
                 using (Stream writer = webRequest.GetRequestStream())
                 {
                     writer.Write(payload, 0, payload.Length);
                     writer.Close();
                 }
-                // ServicePointManager is process-wide, so this affects every later connection in
-                // the application.
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;  // 关键点
                 //发送请求并获取相应回应数据  
                 Stream stream = webRequest.GetResponse().GetResponseStream();
                 using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8))
@@ -72,9 +72,12 @@ namespace CMemberCash
                     HttpWebResponse httpResponse = webex.Response as System.Net.HttpWebResponse;
                     if (httpResponse != null)
                     {
-                        var reader = new System.IO.StreamReader(httpResponse.GetResponseStream());
-                        var str = reader.ReadToEnd();
-                        outMsg = string.Format("{0} {1}", httpResponse.StatusDescription, str);
+                        using (httpResponse)
+                        using (var reader = new System.IO.StreamReader(httpResponse.GetResponseStream()))
+                        {
+                            var str = reader.ReadToEnd();
+                            outMsg = string.Format("{0} {1}", httpResponse.StatusDescription, str);
+                        }
                     }
                 }
                 this.Error("PostRequest失败-1:" + outMsg, webex);

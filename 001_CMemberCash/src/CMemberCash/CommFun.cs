@@ -100,9 +100,12 @@ namespace CMemberCash
             {
                 if (IsIgnoreSslErrors())
                 {
-                    // 过渡：库壳 IP:8888 等非受信证书
+                    // 过渡：库壳 IP:8888 等非受信证书。Only hosts given as an IP address skip the
+                    // check; named hosts, downloads among them, are still validated.
                     ServicePointManager.ServerCertificateValidationCallback =
-                        (sender, certificate, chain, sslPolicyErrors) => true;
+                        (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None
+                            || (sender is HttpWebRequest request && (request.RequestUri.HostNameType == UriHostNameType.IPv4
+                                || request.RequestUri.HostNameType == UriHostNameType.IPv6));
                 }
                 else
                 {
