@@ -408,28 +408,28 @@ namespace PelteVio
             if (faceImageData != null && faceImageData.Length > 0)
             {
                 // 图片压缩
-                System.Drawing.Bitmap faceBitmap = null;
+                // The stream stays open while the bitmap is used, since GDI+ may read the pixels
+                // from it later; the bitmap and the scaled copy are disposed after use.
                 using (System.IO.MemoryStream ms = new System.IO.MemoryStream(faceImageData))
+                using (System.Drawing.Bitmap faceBitmap = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms))
                 {
-                    // This uses the decoded bitmap after its stream is closed; only its Width and
-                    // Height are read, and GetThumbnailImage is called later.
-                    faceBitmap = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
-                }
-                int maxWidth = 500, maxHeight = 500;     // 最大尺寸
-                if (faceBitmap.Width > maxWidth || faceBitmap.Height > maxHeight)
-                {
-                    // The smaller ratio keeps the aspect ratio. For example, 1000x800 gives
-                    // min(0.5, 0.625) = 0.5, which yields 500x400.
-                    double ratio = Math.Min((double)maxWidth / faceBitmap.Width, (double)maxHeight / faceBitmap.Height);
-                    int width = (int)Math.Floor(faceBitmap.Width * ratio);
-                    int height = (int)Math.Floor(faceBitmap.Height * ratio);
-                    // Images already within 500x500 keep their original bytes and format; only
-                    // larger ones are re-encoded as JPEG.
-                    var zoomImage = faceBitmap.GetThumbnailImage(width, height, null, IntPtr.Zero);
-                    using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+                    int maxWidth = 500, maxHeight = 500;     // 最大尺寸
+                    if (faceBitmap.Width > maxWidth || faceBitmap.Height > maxHeight)
                     {
-                        zoomImage.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                        faceImageData = ms.ToArray();
+                        // The smaller ratio keeps the aspect ratio. For example, 1000x800 gives
+                        // min(0.5, 0.625) = 0.5, which yields 500x400.
+                        double ratio = Math.Min((double)maxWidth / faceBitmap.Width, (double)maxHeight / faceBitmap.Height);
+                        int width = (int)Math.Floor(faceBitmap.Width * ratio);
+                        int height = (int)Math.Floor(faceBitmap.Height * ratio);
+                        // Images already within 500x500 keep their original bytes and format; only
+                        // larger ones are re-encoded as JPEG. The full image is scaled, not an
+                        // embedded EXIF thumbnail as GetThumbnailImage may take.
+                        using (var zoomImage = new System.Drawing.Bitmap(faceBitmap, width, height))
+                        using (System.IO.MemoryStream zoomStream = new System.IO.MemoryStream())
+                        {
+                            zoomImage.Save(zoomStream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            faceImageData = zoomStream.ToArray();
+                        }
                     }
                 }
             }
