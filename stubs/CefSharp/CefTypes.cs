@@ -125,6 +125,10 @@ namespace CefSharp
         void OnBeforeContextMenu(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model);
     }
 
+    public class FrameLoadEndEventArgs : EventArgs
+    {
+    }
+
     public class FrameLoadStartEventArgs : EventArgs
     {
         public FrameLoadStartEventArgs(IWebBrowser browser, IFrame frame)

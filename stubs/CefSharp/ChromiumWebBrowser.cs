@@ -75,6 +75,7 @@ namespace CefSharp.WinForms
         }
 
         public event EventHandler<FrameLoadStartEventArgs> FrameLoadStart;
+        public event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
         public event EventHandler IsBrowserInitializedChanged;
 
         public string Address { get; private set; }
@@ -141,6 +142,7 @@ namespace CefSharp.WinForms
             Address = url;
             Repaint();
             FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(this, frame));
+            FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs());
         }
 
         /// <summary>Called by ExecuteScriptAsync, from any thread.</summary>

@@ -348,7 +348,7 @@ namespace MQTTnet.Client
             }
         }
 
-        /// <summary>Calls each handler in turn; a handler may return null, and its failure is only reported.</summary>
+        /// <summary>Calls each handler in turn and awaits its task, as the library does; a failure, a null task among them, is only reported.</summary>
         private static async Task Raise<T>(Func<T, Task> handlers, T args)
         {
             if (handlers == null)
@@ -359,11 +359,7 @@ namespace MQTTnet.Client
             {
                 try
                 {
-                    Task task = handler(args);
-                    if (task != null)
-                    {
-                        await task.ConfigureAwait(false);
-                    }
+                    await handler(args).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

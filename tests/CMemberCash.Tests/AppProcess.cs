@@ -18,6 +18,7 @@ namespace CMemberCash.Tests
         private static readonly Regex ResultLine = new Regex(@"^(\{|undefined$|-?\d+$|error|status |location: |not intercepted)");
         private readonly List<string> _lines = new List<string>();
         private readonly HashSet<int> _taken = new HashSet<int>();
+        private readonly System.Text.StringBuilder _errors = new System.Text.StringBuilder();
         private Process _process;
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "cmc-" + Guid.NewGuid().ToString("N"));
@@ -73,7 +74,7 @@ namespace CMemberCash.Tests
                     Monitor.PulseAll(_lines);
                 }
             };
-            _process.ErrorDataReceived += (s, e) => { };
+            _process.ErrorDataReceived += (s, e) => { lock (_errors) { _errors.AppendLine(e.Data); } };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             return this;
@@ -121,6 +122,12 @@ namespace CMemberCash.Tests
         public string Output
         {
             get { lock (_lines) { return string.Join("\n", _lines); } }
+        }
+
+        /// <summary>All standard error lines up to now.</summary>
+        public string ErrorOutput
+        {
+            get { lock (_errors) { return _errors.ToString(); } }
         }
 
         public bool WaitForExit(int seconds)

@@ -45,6 +45,8 @@ namespace CMemberCash.Tests
                     Assert.Contains("\"success\":true", app.Call("CMonitorScale.sendMsgToLot(\"hello\")"));
                     Assert.Equal("hello", sub.StandardOutput.ReadLine());
                 }
+                // The disconnect handler hands the client a task to await, never null.
+                Assert.DoesNotContain("event handler failed", app.ErrorOutput);
             }
         }
     }

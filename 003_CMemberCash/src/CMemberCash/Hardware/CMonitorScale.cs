@@ -30,6 +30,9 @@ namespace CMemberCash.Hardware
 
         private SerialPort serialPort = new SerialPort();
 
+        /// <summary>Text of a scale frame whose line end has not arrived yet.</summary>
+        private readonly StringBuilder scaleBuffer = new StringBuilder();
+
         #region 副屏功能
         private SecondaryForm objForm2;
         #endregion
@@ -69,8 +72,8 @@ namespace CMemberCash.Hardware
             serialPort.Parity = Parity.None;
             serialPort.StopBits = StopBits.One;
             serialPort.DataBits = 8;
-            // Subscribes on every init call, so calling init more than once adds another handler
-            // and each reading is handled once per call.
+            // Removing before adding keeps exactly one handler attached when init is called again.
+            serialPort.DataReceived -= new SerialDataReceivedEventHandler(Sp_DataReceived);
             serialPort.DataReceived += new SerialDataReceivedEventHandler(Sp_DataReceived);
             // Raises DataReceived for every byte, so a frame may arrive split across several
             // events.
@@ -132,16 +135,28 @@ namespace CMemberCash.Hardware
                 {
                     return;
                 }
+                // A frame may arrive split over several events, so the text is gathered and only
+                // what ends in a line end is parsed; the rest waits for the next event.
+                scaleBuffer.Append(str);
+                if (str.IndexOfAny(new[] { '\r', '\n' }) < 0)
+                {
+                    return;
+                }
+                str = scaleBuffer.ToString();
+                int lineEnd = str.LastIndexOfAny(new[] { '\r', '\n' });
+                scaleBuffer.Clear().Append(str.Substring(lineEnd + 1));
+                str = str.Substring(0, lineEnd).TrimEnd('\r', '\n');
 
-                // Takes the last 4 or 5 digits at the end of the chunk; the lookahead with {0}
-                // only anchors at end of string. Example: "...01250" gives 1.25.
+                // Takes the last 4 or 5 digits at the end of the complete frames; the lookahead
+                // with {0} only anchors at end of string. Example: "...01250" gives 1.25.
                 string weightStr = Regex.Match(str, @"\d{4,5}(?=[\d\D]{0}$)").Value;
                 if (string.IsNullOrEmpty(weightStr.Trim()))
                 {
                     return;
                 }
-                // A zero reading is not pushed, so the page keeps the last non-zero weight.
-                if (weightStr == "0000")
+                // A zero reading, four or five digits, is not pushed, so the page keeps the last
+                // non-zero weight.
+                if (weightStr == "0000" || weightStr == "00000")
                 {
                     return;
                 }
@@ -263,9 +278,11 @@ namespace CMemberCash.Hardware
 
                 string xyz = "##" + nameList[i]?.ToString() + "##" + nameList[i]?.ToString() + "##" + nameList[i]?.ToString();
                 // A name over 12 chars returns 410 with the data file left partly written and
-                // unclosed; earlier rows are not sent.
+                // closed; earlier rows are not sent.
                 if (nameList[i].ToString().Length > 12)//每行的商品名称长度不能大于12，如果大于则停止并返回
                 {
+                    w.Close();
+                    f.Close();
                     return 410;
                 }
                 // picInfo appears twice in the line, around printTimes and printPos; the order is
@@ -340,6 +357,11 @@ namespace CMemberCash.Hardware
 
                 //打开副屏
                 Screen src = Screen.AllScreens[1];
+                // A form from an earlier call is closed, so only one stays on the second screen.
+                if (objForm2 != null && !objForm2.IsDisposed)
+                {
+                    objForm2.Close();
+                }
                 objForm2 = new SecondaryForm();
                 objForm2.ShowInTaskbar = false;
                 objForm2.StartPosition = FormStartPosition.Manual;
@@ -415,8 +437,8 @@ namespace CMemberCash.Hardware
                 string fileName = imgs[i].Substring(imgs[i].LastIndexOf("\\") + 1);
 
                 // Local files whose names appear in no listed URL are deleted; matching is a
-                // substring test, and an item with a null Url throws here.
-                if (!list.Where(data => data.Url.Contains(fileName)).Any())
+                // substring test, and items with a null Url match nothing.
+                if (!list.Where(data => data.Url != null && data.Url.Contains(fileName)).Any())
                 {
                     File.Delete(imgs[i]);
                     imgs.RemoveAt(i);

@@ -127,6 +127,8 @@ namespace CMemberCash.Hardware
             catch (Exception ex)
             {
                 CommFun.Instance().Error("错误方法displayData", ex);
+                // Released on a failed update too, as after a good one.
+                serialPort.Close();
             }
 
         }

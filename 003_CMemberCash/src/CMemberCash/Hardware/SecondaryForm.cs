@@ -14,13 +14,13 @@ namespace CMemberCash.Hardware
             // Loads the cashier site's auxiliary screen route.
             string path = "https://local.cashier.example/WebUI/Cashier/login.html/#/auxiliaryScreen";
             browser2.LoadUrl(path);
-            browser2.FrameLoadStart += BFrameLoadStart;
+            browser2.FrameLoadEnd += BFrameLoadEnd;
         }
 
-        private void BFrameLoadStart(object sender, CefSharp.FrameLoadStartEventArgs e)
+        private void BFrameLoadEnd(object sender, CefSharp.FrameLoadEndEventArgs e)
         {
-            // Resends the initial data on every frame load, so reloads and subframes receive it
-            // again.
+            // Resends the initial data once each frame has loaded, when the page has defined
+            // GetData_CSharp2, so reloads and subframes receive it again.
             if (!string.IsNullOrEmpty(dataJson))
             {
                 SendDataToWeb(1, dataJson);

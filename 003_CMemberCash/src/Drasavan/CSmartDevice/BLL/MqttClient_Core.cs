@@ -175,8 +175,7 @@ namespace Drasavan.CSmartDevice.BLL
                     CommFun.Instance().Info(String.Format("[MQTT]:MqttClient连接断开，连续重连{0}次失败不再重新连接。",
                          reconCount));
 
-                    // Returns null instead of a completed Task to the library's event.
-                    return null;
+                    return System.Threading.Tasks.Task.CompletedTask;
                 }
 
                 if (e != null)
@@ -186,7 +185,7 @@ namespace Drasavan.CSmartDevice.BLL
                     {
                         CommFun.Instance().Info("[MQTT]:MqttClient连接断开，正常断开不再重新连接。断开原因：" + e.Reason.ToString());
 
-                        return null;
+                        return System.Threading.Tasks.Task.CompletedTask;
                     }
                 }
 
@@ -213,13 +212,13 @@ namespace Drasavan.CSmartDevice.BLL
                     }
                 });
 
-                return null;
+                return System.Threading.Tasks.Task.CompletedTask;
             }
             catch (Exception ex)
             {
                 CommFun.Instance().Info("[MQTT]:方法MqttClient_Disconnected失败:" + ex.GetAllMessage());
 
-                return null;
+                return System.Threading.Tasks.Task.CompletedTask;
             }
         }
 
