@@ -24,6 +24,8 @@ namespace CMemberCash
         private readonly object _lock = new object();
         private SerialPort serialPort = new SerialPort();
         private readonly object _scaleLock = new object();
+        /// <summary>Text of a scale frame whose line end has not arrived yet; used under _scaleLock.</summary>
+        private readonly StringBuilder _scaleBuffer = new StringBuilder();
 
         public CMonitorScale(MainForm _PMainForm, ChromiumWebBrowser _browser)
         {
@@ -101,7 +103,10 @@ namespace CMemberCash
                         selectSerialPort.Open();
                     // With a 500 ms write timeout and 200 ms between attempts, three failed tries
                     // hold _lock for about 2.1 s.
-                    SendWithRetry(selectSerialPort, Encoding.UTF8.GetBytes(command), 3);
+                    if (!SendWithRetry(selectSerialPort, Encoding.UTF8.GetBytes(command), 3))
+                    {
+                        throw new Exception("串口写入失败");
+                    }
                 }
                 WebResult result = new WebResult();
                 result.success = true;
@@ -328,18 +333,30 @@ namespace CMemberCash
                     {
                         return;
                     }
+                    // A frame may arrive split over several calls, so the text is gathered and
+                    // only what ends in a line end is parsed; the rest waits for the next call.
+                    _scaleBuffer.Append(stringData);
+                    if (stringData.IndexOfAny(new[] { '\r', '\n' }) < 0)
+                    {
+                        return;
+                    }
+                    stringData = _scaleBuffer.ToString();
+                    int lineEnd = stringData.LastIndexOfAny(new[] { '\r', '\n' });
+                    _scaleBuffer.Clear().Append(stringData.Substring(lineEnd + 1));
+                    stringData = stringData.Substring(0, lineEnd);
                 }
 
                 if (string.IsNullOrEmpty(stringData) || string.IsNullOrEmpty(stringData.Trim()))
                 {
                     return;
                 }
-                // Takes the last 4 or 5 consecutive digits at the end of the reading, line end trimmed.
-                // For example, "+ 01250\r\n" gives "01250", which is 1250 / 1000 = 1.25 sent to the page.
+                // Takes the last 4 or 5 consecutive digits at the end of the complete readings, line
+                // end trimmed. For example, "+ 01250\r\n" gives "01250", which is 1250 / 1000 = 1.25
+                // sent to the page.
                 string res = Regex.Match(stringData.Trim(), @"\d{4,5}(?=[\d\D]{0}$)").Value;
                 if (string.IsNullOrEmpty(res.Trim())) { return; }
-                // Only the exact text "0000" is dropped. "00000" passes through as 0.
-                if (res == "0000") { return; }
+                // A zero reading, "0000" or "00000", is dropped.
+                if (res == "0000" || res == "00000") { return; }
                 var weight = Convert.ToInt32(res) / 1000.0;
                 browser.ExecuteScriptAsync("SetWeight_CSharp", weight); //js中的方法
             }

@@ -296,7 +296,16 @@ namespace CMemberCash
                     // Url was left unchanged because they were skipped.
                     if (list.Where(a => a.Url != null && a.Url.Contains(fileName)).Any())
                     { continue; }
-                    File.Delete(files[i]);
+                    // A file that cannot be deleted, e.g. one still held open, is left for a later
+                    // run, so the new list still reaches the page.
+                    try
+                    {
+                        File.Delete(files[i]);
+                    }
+                    catch (Exception ex)
+                    {
+                        CommFun.Instance().Error("副屏旧文件删除失败:" + files[i], ex);
+                    }
                     files.RemoveAt(i);
                     // Step back after RemoveAt so the file that moved into slot i is not skipped.
                     i--;

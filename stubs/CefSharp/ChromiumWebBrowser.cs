@@ -381,6 +381,7 @@ namespace CefSharp.WinForms
                 }
                 var callback = new Callback();
                 var ret = handler.ProcessRequestAsync(request, callback);
+                request.Release();
                 if (ret == CefReturnValue.ContinueAsync && !callback.Wait(TimeSpan.FromSeconds(130)))
                 {
                     callback.Dispose();
@@ -499,15 +500,21 @@ namespace CefSharp.WinForms
             public string Url { get; private set; }
         }
 
-        /// <summary>A request; a body is one Bytes post-data element.</summary>
+        /// <summary>
+        /// A request; a body is one Bytes post-data element. As in CEF, its headers and body can
+        /// be read only until the handler call that received it returns (Release).
+        /// </summary>
         private sealed class Request : IRequest, IPostData, IPostDataElement
         {
+            private readonly NameValueCollection _headers;
+            private bool _released;
+
             public Request(string url, string method, ResourceType type, NameValueCollection headers, byte[] body)
             {
                 Url = url;
                 Method = method;
                 ResourceType = type;
-                Headers = headers;
+                _headers = headers;
                 Bytes = body;
                 Type = PostDataElementType.Bytes;
                 Elements = new List<IPostDataElement> { this };
@@ -515,13 +522,26 @@ namespace CefSharp.WinForms
 
             public string Url { get; private set; }
             public string Method { get; private set; }
-            public NameValueCollection Headers { get; private set; }
+            public NameValueCollection Headers { get { CheckValid(); return _headers; } }
             public ResourceType ResourceType { get; private set; }
-            public IPostData PostData { get { return Bytes == null ? null : this; } }
+            public IPostData PostData { get { CheckValid(); return Bytes == null ? null : this; } }
             public IList<IPostDataElement> Elements { get; private set; }
             public PostDataElementType Type { get; private set; }
             public string File { get; private set; }
             public byte[] Bytes { get; private set; }
+
+            public void Release()
+            {
+                _released = true;
+            }
+
+            private void CheckValid()
+            {
+                if (_released)
+                {
+                    throw new ObjectDisposedException("IRequest", "The request was released when the call that received it returned.");
+                }
+            }
         }
 
         /// <summary>Signalled by Continue or Cancel; still works after the handler disposes it.</summary>

@@ -21,7 +21,7 @@ namespace CMemberCash.Tests
         }
 
         [Fact]
-        public void Scale_ReadingReachesThePage_ZeroIsDropped_BadPortFails()
+        public void Scale_ReadingReachesThePage_ZeroIsDropped_SplitFrameWaits_BadPortFails()
         {
             using (var scale = new SerialDevice())
             using (var app = new AppProcess().Start())
@@ -33,11 +33,16 @@ namespace CMemberCash.Tests
                 app.WaitFor("page: SetWeight_CSharp");
                 Assert.DoesNotContain("SetWeight_CSharp(0)", app.Output);
                 Assert.Contains("page: SetWeight_CSharp(1.25)", app.Output);
+
+                scale.Write("+ 0234");
+                System.Threading.Thread.Sleep(300);
+                scale.Write("0\r\n");
+                Assert.Equal("page: SetWeight_CSharp(2.34)", app.WaitFor("page: SetWeight_CSharp"));
             }
         }
 
         [Fact]
-        public void SendCommand_DeliversTheBytes_EmptyArgumentsFail()
+        public void SendCommand_DeliversTheBytes_EmptyArgumentsFail_LostPrinterFails()
         {
             using (var printer = new SerialDevice())
             using (var app = new AppProcess().Start())
@@ -45,6 +50,9 @@ namespace CMemberCash.Tests
                 Assert.Contains("\"success\":true", app.Call("CMonitorScale.sendCommand(\"" + printer.Path + "\",\"9600\",\"小票\\n\")"));
                 Assert.Equal("小票\n", Encoding.UTF8.GetString(printer.Read(7)));
                 Assert.Contains("参数command不能为空", app.Call("CMonitorScale.sendCommand(\"" + printer.Path + "\",\"9600\",\"\")"));
+                printer.Dispose();
+                System.Threading.Thread.Sleep(300);
+                Assert.Contains("\"success\":false", app.Call("CMonitorScale.sendCommand(\"" + printer.Path + "\",\"9600\",\"小票\\n\")"));
             }
         }
 

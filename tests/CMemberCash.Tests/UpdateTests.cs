@@ -105,6 +105,41 @@ namespace CMemberCash.Tests
         }
 
         [Fact]
+        public void ApplyUpdate_AfterACopyFailedAtStart_InstallsTheNextPackage()
+        {
+            string first = ServeResource("20990103", "<p>blocked</p>");
+            string second = null;
+            try
+            {
+                using (var app = new AppProcess())
+                {
+                    // A file where the page's folder goes makes the copy of the first package fail.
+                    string blocker = Path.Combine(app.Dir, "wwwroot", "WebUI");
+                    Directory.CreateDirectory(Path.GetDirectoryName(blocker));
+                    File.WriteAllText(blocker, "");
+                    app.Start();
+                    app.WaitForFile("A_Error.txt", "移动文件失败");
+                    File.Delete(blocker);
+                    File.Delete(first);
+                    second = ServeResource("20990104", "<p>next</p>");
+
+                    Assert.Contains("\"started\":true", app.Call("CSharpUpdateObj.applyUpdate()"));
+                    app.WaitFor("正在刷新页面");
+                    Assert.Equal("<p>next</p>", app.Read("wwwroot/WebUI/Cashier/index.html"));
+                    Assert.Equal("20990104", app.Read("Updatefile/version.txt"));
+                }
+            }
+            finally
+            {
+                File.Delete(first);
+                if (second != null)
+                {
+                    File.Delete(second);
+                }
+            }
+        }
+
+        [Fact]
         public void UpdateIdentity_IsStoredAndReadBack_EmptyIsRefused()
         {
             using (var app = new AppProcess().Start())

@@ -536,8 +536,9 @@ namespace CMemberCash.BLL
         }
 
         /// <summary>
-        /// 后台线程在提交异步请求前调用：IO 线程捕获后 Elements.Bytes 偶发为空时，
-        /// 再读一遍 PostData。
+        /// 提交异步请求前调用：IO 线程捕获后 Elements.Bytes 偶发为空时，
+        /// 再读一遍 PostData。Called on the IO thread in ProcessRequestAsync, while the request is
+        /// still valid.
         /// </summary>
         public static void RefreshPostBody(RequestSnapshot snap, IRequest request)
         {
@@ -850,8 +851,10 @@ namespace CMemberCash.BLL
                         }
                     }
                 }
-                _mediaHosts = exact;
+                // The suffixes are set first, because a set _mediaHosts tells other threads that
+                // both are ready.
                 _mediaSuffixes = suffixes.ToArray();
+                _mediaHosts = exact;
             }
         }
 
@@ -931,10 +934,22 @@ namespace CMemberCash.BLL
         /// <summary>
         /// Runs on the CEF IO thread and returns ContinueAsync at once. The HTTP round trip runs on
         /// a pool thread, and CEF holds the request until callback.Continue or Cancel is called.
-        /// Inside the task, the request object is used only to reread the POST body.
+        /// The request object is valid only during this call, so the POST body and headers are
+        /// reread here and the task does not touch it.
         /// </summary>
         public override CefReturnValue ProcessRequestAsync(IRequest request, ICallback callback)
         {
+            // The captured body is replaced only when the reread is non-empty, and the refreshed
+            // headers are the ones PopulateHandler sends upstream. A failure answers as 502 below.
+            Exception refreshError = null;
+            try
+            {
+                ApiCorsProxy.RefreshPostBody(_snap, request);
+            }
+            catch (Exception ex)
+            {
+                refreshError = ex;
+            }
             System.Threading.Tasks.Task.Run(() =>
             {
                 // The callback is disposed on every path when the task ends, so it must not be
@@ -949,10 +964,10 @@ namespace CMemberCash.BLL
                         {
                             return;
                         }
-                        // Must run before PopulateHandler. The captured body is replaced only when
-                        // the reread is non-empty, and the refreshed headers are the ones
-                        // PopulateHandler sends upstream.
-                        ApiCorsProxy.RefreshPostBody(_snap, request);
+                        if (refreshError != null)
+                        {
+                            throw refreshError;
+                        }
                         ApiCorsProxy.PopulateHandler(this, _snap);
                         if (callback.IsDisposed)
                         {

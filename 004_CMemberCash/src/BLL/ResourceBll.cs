@@ -184,6 +184,8 @@ namespace CMemberCash.BLL
                 if (string.IsNullOrEmpty(fileName)) throw new Exception("fileName不能为空");
 
                 string tempPath = Application.StartupPath + "\\wwwroot" + fileName;
+                // Entries left by an earlier run that failed are dropped first.
+                _files.Clear();
                 GetAllFiles(tempPath);
                 foreach (var item in _files)
                 {

@@ -527,6 +527,9 @@ namespace CMemberCash.BLL
                         if (_playQueue.Count == 0)
                         {
                             _lastQueuedText = null;
+                            // The shared WMP instance belongs to this STA thread, which now ends;
+                            // it is released here and the next worker creates its own.
+                            ResetSharedWmp();
                             Interlocked.Exchange(ref _playWorkerRunning, 0);
                             return;
                         }
