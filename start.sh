@@ -5,6 +5,6 @@
 set -e
 cd "$(dirname "$0")"
 bash stubs/services.sh
-dotnet build 004_CMemberCash/CMemberCash.csproj -v q -nologo
-cd 004_CMemberCash/bin/Debug/net48
+dotnet build CMemberCash/CMemberCash.csproj -v q -nologo
+cd CMemberCash/bin/Debug/net48
 DISPLAY=:99 MONO_IOMAP=all exec mono CMemberCash.exe
