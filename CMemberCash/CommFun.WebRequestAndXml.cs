@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Http;
 using System.IO;
 using CMemberCash.Entity;
 using System.Configuration;
@@ -28,15 +27,13 @@ namespace CMemberCash
                     throw new Exception("参数url不能为空");
                 }
 
-                HttpClient client = new HttpClient();
                 //UTF-8请求编码 
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
                 webRequest.Method = "POST";
                 webRequest.ContentType = "application/json; charset=UTF-8";
-                byte[] payload;
                 // A null param makes ToJson return null. GetBytes then throws, and the general
                 // catch logs it and rethrows.
-                payload = System.Text.Encoding.UTF8.GetBytes(param.ToJson());
+                byte[] payload = System.Text.Encoding.UTF8.GetBytes(param.ToJson());
                 // Must be set before GetRequestStream and must equal the number of bytes written.
                 webRequest.ContentLength = payload.Length;
                 // ServicePointManager is process-wide, so this affects every later connection in

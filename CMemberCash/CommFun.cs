@@ -132,7 +132,7 @@ namespace CMemberCash
         /// <param name="url">下载链接</param>
         /// <param name="savePath">本地保存路径（含文件名）</param>
         /// <param name="timeoutMs">超时毫秒数，默认 120000</param>
-        public void DownloadFile(string url, string savePath, int timeoutMs = 120000)
+        public void DownloadFile(string url, string savePath, int timeoutMs = DownloadTimeoutMs)
         {
             DownloadFile(url, savePath, timeoutMs, null, 0);
         }
@@ -209,8 +209,7 @@ namespace CMemberCash
 
                 if (onProgress != null)
                 {
-                    long fin = expectedTotal > 0 ? expectedTotal : written;
-                    onProgress(written, fin);
+                    onProgress(written, expectedTotal > 0 ? expectedTotal : written);
                 }
             }
             catch
@@ -263,8 +262,8 @@ namespace CMemberCash
                     requestStream.Write(data, 0, data.Length);
                 }
 
-                using (HttpWebResponse hwrs = (HttpWebResponse)request.GetResponse())
-                using (Stream responseStream = hwrs.GetResponseStream())
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (Stream responseStream = response.GetResponseStream())
                 using (StreamReader streamReader = new StreamReader(responseStream, Encoding.UTF8))
                 {
                     str = streamReader.ReadToEnd();
@@ -360,8 +359,7 @@ namespace CMemberCash
             string verSuffix = "V" + v.Major + "." + v.Minor + "." + v.Build;
             if (string.IsNullOrEmpty(configured)) return verSuffix;
 
-            int pipe = configured.IndexOf('|');
-            if (pipe >= 0)
+            if (configured.IndexOf('|') >= 0)
             {
                 return configured + verSuffix;
             }
@@ -436,7 +434,7 @@ namespace CMemberCash
             string text = FormatCrashBlock(source, ex, isTerminating);
             if (ex == null && exceptionObject != null)
             {
-                text += "\r\n非Exception对象：" + (exceptionObject != null ? exceptionObject.ToString() : null);
+                text += "\r\n非Exception对象：" + exceptionObject.ToString();
             }
 
             AppendLog(CrashLogFile, text, isTerminating);

@@ -9,7 +9,7 @@ namespace CMemberCash
 {
     public class MainForm : Form
     {
-        private readonly ChromiumWebBrowser browser;
+        private readonly ChromiumWebBrowser _browser;
         private readonly CMonitorScale _monitorScale;
 
         /// <summary>副屏窗体（EnsureSecondaryForm 创建）</summary>
@@ -20,16 +20,16 @@ namespace CMemberCash
             this.Text = CommFun.Instance().GetSoftDisplayName();
             this.WindowState = FormWindowState.Maximized;
 
-            browser = new ChromiumWebBrowser(CommFun.Instance().GetConfig("HomeUrl"));
-            browser.Dock = DockStyle.Fill;
-            browser.RequestHandler = new CefRenderCrashRequestHandler("主屏");
-            browser.MenuHandler = new CefContextMenuHandler();
+            _browser = new ChromiumWebBrowser(CommFun.Instance().GetConfig("HomeUrl"));
+            _browser.Dock = DockStyle.Fill;
+            _browser.RequestHandler = new CefRenderCrashRequestHandler("主屏");
+            _browser.MenuHandler = new CefContextMenuHandler();
 
-            _monitorScale = new CMonitorScale(this, browser);
-            browser.JavascriptObjectRepository.Register("CMonitorScale", _monitorScale);
-            browser.JavascriptObjectRepository.Register("CSharpUpdateObj", new CSharpUpdateObj(this, browser));
-            browser.JavascriptObjectRepository.Register("CustomerDisplay", new Hardware.CustomerDisplay());
-            this.Controls.Add(browser);
+            _monitorScale = new CMonitorScale(this, _browser);
+            _browser.JavascriptObjectRepository.Register("CMonitorScale", _monitorScale);
+            _browser.JavascriptObjectRepository.Register("CSharpUpdateObj", new CSharpUpdateObj(this, _browser));
+            _browser.JavascriptObjectRepository.Register("CustomerDisplay", new Hardware.CustomerDisplay());
+            this.Controls.Add(_browser);
 
             this.Shown += MainForm_Shown;
             this.FormClosing += MainForm_FormClosing;
