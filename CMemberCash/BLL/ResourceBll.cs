@@ -29,7 +29,7 @@ namespace CMemberCash.BLL
         /// <summary>
         /// 更新应用资源
         /// </summary>
-        public int Update(List<VersionInfo> dataList, Action<string> reLabel)
+        public int Update(List<VersionInfo> dataList, Action<string> reportProgress)
         {
             try
             {
@@ -40,7 +40,7 @@ namespace CMemberCash.BLL
                 for (int i = 0; i < count; i++)
                 {
                     var l = dataList[i];
-                    reLabel?.Invoke(string.Format("下载资源{0}/{1}，正在下载{2}.zip", i + 1, count, l.VM_Version));
+                    reportProgress?.Invoke(string.Format("下载资源{0}/{1}，正在下载{2}.zip", i + 1, count, l.VM_Version));
                     
                     string fileName = l.VM_VersionUrl.Substring(l.VM_VersionUrl.LastIndexOf("/") + 1);
                     
@@ -65,7 +65,7 @@ namespace CMemberCash.BLL
 
                     //3.扫描文件，然后创建目录，并复制过去
                     //重要：将临时目录中的文件复制到wwwroot，然后删除临时目录
-                    result = MoveToDirectory(fileName, reLabel, j, count);
+                    result = MoveToDirectory(fileName, reportProgress, j, count);
                     
                     if (!result)
                     {
@@ -85,7 +85,7 @@ namespace CMemberCash.BLL
                     j++;
 
                 }
-                reLabel?.Invoke(string.Format("更新成功"));
+                reportProgress?.Invoke(string.Format("更新成功"));
                 return count;
             }
             catch (Exception ex)
@@ -109,7 +109,6 @@ namespace CMemberCash.BLL
 
                 if (File.Exists(filePath))
                 {
-                    var nowSize = new FileInfo(filePath).Length;
                     if (new FileInfo(filePath).Length == fileSize)
                     {
                         return true;
@@ -173,11 +172,11 @@ namespace CMemberCash.BLL
         /// 将临时目录中的文件复制到wwwroot，然后清空删除临时目录
         /// </summary>
         /// <param name="fileName"></param>
-        /// <param name="reLabel"></param>
+        /// <param name="reportProgress"></param>
         /// <param name="rsCount"></param>
         /// <param name="i"></param>
         /// <returns></returns>
-        private bool MoveToDirectory(string fileName, Action<string> reLabel, int i, int rsCount)
+        private bool MoveToDirectory(string fileName, Action<string> reportProgress, int i, int rsCount)
         {
             try
             {
@@ -193,7 +192,7 @@ namespace CMemberCash.BLL
                     int startIndex = item.Length - 20;
                     if (startIndex <= 0) startIndex = 0;
                     string strFile = item.Substring(startIndex);
-                    reLabel?.Invoke(string.Format("更新资源{0}/{1}，文件C:\\...{2}", i, rsCount, strFile));
+                    reportProgress?.Invoke(string.Format("更新资源{0}/{1}，文件C:\\...{2}", i, rsCount, strFile));
 
                     string startFile = item;
                     string destFile = startFile.Replace("wwwroot" + fileName, "wwwroot");

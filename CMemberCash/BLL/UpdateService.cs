@@ -95,9 +95,9 @@ namespace CMemberCash.BLL
 
                 // The skip holds only while the resource version matches the one recorded with the
                 // stamp. Any installed update makes the next startup check again.
-                string storedShellAtOk = (parts[1] ?? "").Trim();
-                string currentShell = ReadResourceVersion();
-                if (!string.Equals(storedShellAtOk, currentShell, StringComparison.Ordinal))
+                string storedVersion = (parts[1] ?? "").Trim();
+                string currentVersion = ReadResourceVersion();
+                if (!string.Equals(storedVersion, currentVersion, StringComparison.Ordinal))
                     return false;
 
                 // With a TTL of 30 and a stamp 20 minutes old, the age is 20 and the check is
@@ -120,10 +120,10 @@ namespace CMemberCash.BLL
                 if (!string.IsNullOrEmpty(dir) && !System.IO.Directory.Exists(dir))
                     System.IO.Directory.CreateDirectory(dir);
 
-                string shellVersion = ReadResourceVersion();
+                string resourceVersion = ReadResourceVersion();
                 // The file holds one line, "<UTC time in round-trip format>|<resource version>".
                 // ShouldSkipStartupCheck splits this line on '|' and compares both parts.
-                string payload = DateTime.UtcNow.ToString("o") + "|" + shellVersion;
+                string payload = DateTime.UtcNow.ToString("o") + "|" + resourceVersion;
                 System.IO.File.WriteAllText(LastOkCheckPath, payload, System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
@@ -376,12 +376,11 @@ namespace CMemberCash.BLL
             // ApplyUpdate or TryReserveApplying, and release it afterwards.
             var result = new WebResult();
             var dataList = TakeCachedPendingUpdates();
-            List<VersionInfo> freshList;
             if (dataList == null)
             {
                 try
                 {
-                    freshList = FetchPendingUpdates();
+                    dataList = FetchPendingUpdates();
                 }
                 catch (Exception ex)
                 {
@@ -390,7 +389,6 @@ namespace CMemberCash.BLL
                     CommFun.Instance().Error("applyUpdate 获取列表失败", ex);
                     return result;
                 }
-                dataList = freshList;
             }
 
             if (dataList == null || dataList.Count == 0)
