@@ -1110,7 +1110,7 @@ namespace CMemberCash.BLL
                 return false;
             }
 
-            object settings = null;
+            object controls = null;
             // COM 对象统一借用缓存实例，禁止逐条 ReleaseComObject（会导致 Object released log）
             object playlist = null;
             object wmp = null;
@@ -1181,13 +1181,13 @@ namespace CMemberCash.BLL
                     return false;
                 }
 
-                settings = wmpType.InvokeMember(
+                controls = wmpType.InvokeMember(
                     "controls",
                     BindingFlags.GetProperty,
                     null,
                     wmp,
                     null);
-                if (settings == null || !StartWmpPlayback(wmpType, wmp, settings))
+                if (controls == null || !StartWmpPlayback(wmpType, wmp, controls))
                 {
                     ResetSharedWmp();
                     return false;
@@ -1196,7 +1196,7 @@ namespace CMemberCash.BLL
                 // The wait budget is 20 seconds per item plus 10, capped at 90. For example, 3
                 // items give 70 seconds.
                 bool ok = WaitWmpPlaybackComplete(wmpType, wmp, playlist, paths.Length, Math.Min(90, paths.Length * 20 + 10));
-                StopSharedWmp(settings);
+                StopSharedWmp(controls);
                 try
                 {
                     // Emptied after use so the shared instance starts its next play with no
@@ -1298,7 +1298,7 @@ namespace CMemberCash.BLL
 
         private bool TryPlayMp3ByWmp(string fullPath)
         {
-            object settings = null;
+            object controls = null;
             // WMP 进程单例复用，禁止每次播报 NewObject/Release COM（易触发 Object released 日志与卡顿）
             try
             {
@@ -1329,13 +1329,13 @@ namespace CMemberCash.BLL
                 }
 
                 wmpType.InvokeMember("URL", BindingFlags.SetProperty, null, wmp, new object[] { fullPath });
-                settings = wmpType.InvokeMember(
+                controls = wmpType.InvokeMember(
                     "controls",
                     BindingFlags.GetProperty,
                     null,
                     wmp,
                     null);
-                if (settings == null || !StartWmpPlayback(wmpType, wmp, settings))
+                if (controls == null || !StartWmpPlayback(wmpType, wmp, controls))
                 {
                     ResetSharedWmp();
                     return false;
@@ -1343,7 +1343,7 @@ namespace CMemberCash.BLL
 
                 // A single file waits up to 45 seconds.
                 bool ok = WaitWmpPlaybackComplete(wmpType, wmp, null, 1, 45);
-                StopSharedWmp(settings);
+                StopSharedWmp(controls);
                 if (!ok)
                 {
                     ResetSharedWmp();
@@ -1516,13 +1516,13 @@ namespace CMemberCash.BLL
             int maxIndexSeen = -1;
             // The overall wait is clamped to 8–90 seconds. A 5-item playlist asks for min(90, 110)
             // = 90; a single file asks for 45.
-            DateTime startupTimeout = DateTime.Now.AddSeconds(Math.Max(8, Math.Min(timeoutSeconds, 90)));
+            DateTime overallDeadline = DateTime.Now.AddSeconds(Math.Max(8, Math.Min(timeoutSeconds, 90)));
             // If state 3 (Playing) has not been seen within 2 seconds, the wait gives up instead
             // of running to the full timeout.
             DateTime noPlayingDeadline = DateTime.Now.AddSeconds(2);
             Type playlistType = playlist != null ? playlist.GetType() : null;
 
-            while (DateTime.Now < startupTimeout)
+            while (DateTime.Now < overallDeadline)
             {
                 int state = GetWmpPlayState(wmpType, wmp);
                 if (state == 3)
