@@ -370,7 +370,7 @@ namespace CMemberCash
         {
             lock (_scaleLock)
             {
-                string builder = "";
+                string response = "";
                 // "\r" is appended unless the command already ends with Ctrl-Z or CR. WriteLine
                 // then adds its own NewLine as well.
                 if (!ATCmd.EndsWith("\u001a") && !ATCmd.EndsWith("\r") && !ATCmd.EndsWith("\r\n"))
@@ -378,28 +378,28 @@ namespace CMemberCash
                     ATCmd += "\r";
                 }
                 serialPort.WriteLine(ATCmd);
-                int num;
+                int attempt;
                 if (serialPort.BytesToRead > 0)
                 {
-                    builder = serialPort.ReadExisting();
-                    if (builder.IndexOf(ATCmd) > 0)
+                    response = serialPort.ReadExisting();
+                    if (response.IndexOf(ATCmd) > 0)
                     {
-                        builder = builder.Substring(builder.IndexOf(ATCmd));
+                        response = response.Substring(response.IndexOf(ATCmd));
                     }
                 }
                 // Polls up to 3 times at 1 s intervals for StCmd and returns whatever text has
                 // accumulated, even if StCmd never arrived. This holds _scaleLock for up to about
                 // 3 s.
-                for (num = 0; num < 3; num++)
+                for (attempt = 0; attempt < 3; attempt++)
                 {
                     Thread.Sleep(1000);
-                    builder += serialPort.ReadExisting();
-                    if (builder.IndexOf(StCmd) >= 0)
+                    response += serialPort.ReadExisting();
+                    if (response.IndexOf(StCmd) >= 0)
                     {
                         break;
                     }
                 }
-                return builder;
+                return response;
             }
         }
         public int synDataToScale(List<object> codeList, List<object> pluList, List<object> nameList, List<object> priceList, string scaleType, string IP)
@@ -425,34 +425,34 @@ namespace CMemberCash
         private static extern int dhSendPluDefault();
         private int exe_DH_TMH(List<object> codeList, List<object> pluList, List<object> nameList, List<object> priceList, string scaleType, string IP)
         {
-            string aa = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
 
-            FileStream fs = new FileStream(aa + "dhip.ini", FileMode.Create);//记事本文件，放在了debug目录下  
+            FileStream fs = new FileStream(baseDir + "dhip.ini", FileMode.Create);//记事本文件，放在了debug目录下  
             StreamWriter sw = new StreamWriter(fs);
             sw.WriteLine(IP + "\t" + "3");
             sw.Flush();
             sw.Close();
             fs.Close();
 
-            FileStream fs1 = new FileStream(aa + "dhpluversion.ini", FileMode.Create);//记事本文件，放在了debug目录下  
+            FileStream fs1 = new FileStream(baseDir + "dhpluversion.ini", FileMode.Create);//记事本文件，放在了debug目录下  
             StreamWriter sw1 = new StreamWriter(fs1);
             sw1.WriteLine("PLU_VERSION\t" + "3");
             sw1.Flush();
             sw1.Close();
             fs1.Close();
 
-            FileStream fs2 = new FileStream(aa + "dhplupathname.ini", FileMode.Create);//记事本文件，放在了debug目录下  
+            FileStream fs2 = new FileStream(baseDir + "dhplupathname.ini", FileMode.Create);//记事本文件，放在了debug目录下  
             // The path file and the PLU file are written as GB2312, so Chinese names are stored in
             // that encoding.
             StreamWriter sw2 = new StreamWriter(fs2, Encoding.GetEncoding("GB2312"));
-            sw2.WriteLine("_PLU_PATH_\t" + aa + @"data_plu_tma07.txt");
+            sw2.WriteLine("_PLU_PATH_\t" + baseDir + @"data_plu_tma07.txt");
             sw2.Flush();
             sw2.Close();
             fs2.Close();
 
 
             //商品名称
-            FileStream fs4 = new FileStream(aa + "data_plu_tma07.txt", FileMode.Create);//商品文件，放在了debug目录下  
+            FileStream fs4 = new FileStream(baseDir + "data_plu_tma07.txt", FileMode.Create);//商品文件，放在了debug目录下  
             StreamWriter sw4 = new StreamWriter(fs4, Encoding.GetEncoding("GB2312"));
             //开始写入
             for (int i = 0; i < codeList.Count; i++)
@@ -492,8 +492,7 @@ namespace CMemberCash
             // dhSendPluDefault takes no arguments. The files written above into the base directory
             // are the only input this method prepares for it. Its return value is passed straight
             // back.
-            int ii = dhSendPluDefault();
-            return ii;
+            return dhSendPluDefault();
         }
         #endregion
 

@@ -230,10 +230,10 @@ namespace CMemberCash.Hardware
         {
             // The native DLL reads these ini files and the data file from the application base
             // directory, so they must be written before dhSendPluDefault is called.
-            string Path = System.AppDomain.CurrentDomain.BaseDirectory;
+            string baseDir = System.AppDomain.CurrentDomain.BaseDirectory;
 
             //生成dhip.ini文件
-            FileStream fip = new FileStream(Path + "dhip.ini", System.IO.FileMode.Create);
+            FileStream fip = new FileStream(baseDir + "dhip.ini", System.IO.FileMode.Create);
             StreamWriter wip = new StreamWriter(fip);
             wip.WriteLine(IP + "\t3");
             wip.Flush();
@@ -241,7 +241,7 @@ namespace CMemberCash.Hardware
             fip.Close();
 
             ////生成dhpluversion.ini文件
-            FileStream fver = new FileStream(Path + "dhpluversion.ini", System.IO.FileMode.Create);
+            FileStream fver = new FileStream(baseDir + "dhpluversion.ini", System.IO.FileMode.Create);
             StreamWriter wver = new StreamWriter(fver);
             wver.WriteLine("PLU_VERSION\t3");
             wver.Flush();
@@ -249,16 +249,16 @@ namespace CMemberCash.Hardware
             fver.Close();
 
             //生成"dhplupathname.ini"文件
-            FileStream fPath = new FileStream(Path + "dhplupathname.ini", System.IO.FileMode.Create);
+            FileStream fPath = new FileStream(baseDir + "dhplupathname.ini", System.IO.FileMode.Create);
             // The path file and the data file are written in GB2312, so product names outside that
             // charset cannot be encoded as-is.
             StreamWriter wPath = new StreamWriter(fPath, Encoding.GetEncoding("GB2312"));
-            wPath.WriteLine("_PLU_PATH_\t" + Path + "data_plu_tma07.txt");
+            wPath.WriteLine("_PLU_PATH_\t" + baseDir + "data_plu_tma07.txt");
             wPath.Flush();
             wPath.Close();
             fPath.Close();
 
-            FileStream f = new FileStream(Path + "data_plu_tma07.txt", System.IO.FileMode.Create);
+            FileStream f = new FileStream(baseDir + "data_plu_tma07.txt", System.IO.FileMode.Create);
             StreamWriter w = new StreamWriter(f, Encoding.GetEncoding("GB2312"));
 
             for (int i = 0; i < codeList.Count; i++)
@@ -276,7 +276,7 @@ namespace CMemberCash.Hardware
                 string printPos = "00";//标签显示&打印位置 一般是00
                 string picInfo = "00000000000000000000000000";//图片名称信息 一般是00000000000000000000000000
 
-                string xyz = "##" + nameList[i]?.ToString() + "##" + nameList[i]?.ToString() + "##" + nameList[i]?.ToString();
+                string nameLines = "##" + nameList[i]?.ToString() + "##" + nameList[i]?.ToString() + "##" + nameList[i]?.ToString();
                 // A name over 12 chars returns 410 with the data file left partly written and
                 // closed; earlier rows are not sent.
                 if (nameList[i].ToString().Length > 12)//每行的商品名称长度不能大于12，如果大于则停止并返回
@@ -287,7 +287,7 @@ namespace CMemberCash.Hardware
                 }
                 // picInfo appears twice in the line, around printTimes and printPos; the order is
                 // taken as the device expects it.
-                string line = labelPrinterType + PLUNum + barcodeNum + price + productType + picInfo + printTimes + printPos + picInfo + xyz;
+                string line = labelPrinterType + PLUNum + barcodeNum + price + productType + picInfo + printTimes + printPos + picInfo + nameLines;
 
                 w.WriteLine(line);
             }

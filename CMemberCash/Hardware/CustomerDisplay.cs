@@ -111,14 +111,13 @@ namespace CMemberCash.Hardware
                 // ESC Q A plus the price and CR shows the amount.
                 serialPort.BaseStream.Flush();
                 serialPort.Write(((char)12).ToString());
-                string temp = ((char)27).ToString() + 's' + ((int)type).ToString();
-                serialPort.Write(temp);
+                serialPort.Write(((char)27).ToString() + 's' + ((int)type).ToString());
                 // Two decimals: 12.5 becomes "12.50"; a non-numeric price throws, so nothing after
                 // the clear is sent.
-                string price1 = string.Format("{0:F}", Convert.ToDecimal(price));
-                if (!string.IsNullOrEmpty(price1))
+                string priceText = string.Format("{0:F}", Convert.ToDecimal(price));
+                if (!string.IsNullOrEmpty(priceText))
                 {
-                    serialPort.Write((char)27 + "Q" + 'A' + price1 + "\r");
+                    serialPort.Write((char)27 + "Q" + 'A' + priceText + "\r");
                 }
                 // Closing after each write frees the port between updates, so the next call
                 // reopens it.

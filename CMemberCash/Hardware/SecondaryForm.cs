@@ -12,8 +12,7 @@ namespace CMemberCash.Hardware
         {
             InitializeComponent();
             // Loads the cashier site's auxiliary screen route.
-            string path = "https://local.cashier.example/WebUI/Cashier/login.html/#/auxiliaryScreen";
-            browser2.LoadUrl(path);
+            browser2.LoadUrl("https://local.cashier.example/WebUI/Cashier/login.html/#/auxiliaryScreen");
             browser2.FrameLoadEnd += BFrameLoadEnd;
         }
 

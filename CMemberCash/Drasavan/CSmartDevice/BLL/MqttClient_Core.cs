@@ -17,8 +17,8 @@ namespace Drasavan.CSmartDevice.BLL
     /// </summary>
     public class MqttClient_Core
     {
-        private static string _Topc_Get_xxx = "/mqtt/message/get/";
-        private static string _Topc_Sent_Client_V7 = "/mqtt/message/sent/Client/V7";
+        private static string _Topic_Get = "/mqtt/message/get/";
+        private static string _Topic_Sent_Client_V7 = "/mqtt/message/sent/Client/V7";
 
         private static IMqttClient mqttClient = null;
         private static string _IP = "";
@@ -126,9 +126,6 @@ namespace Drasavan.CSmartDevice.BLL
 
             await System.Threading.Tasks.Task.Run(() =>
             {
-                string clientId = e.ClientId;
-                string topic = e.ApplicationMessage.Topic;
-
                 // Decodes only Count bytes from offset 0 of the backing array.
                 string payload = Encoding.UTF8.GetString(e.ApplicationMessage.PayloadSegment.Array, 0, e.ApplicationMessage.PayloadSegment.Count);
 
@@ -227,7 +224,7 @@ namespace Drasavan.CSmartDevice.BLL
         {
             // Topic is the fixed prefix plus SM_GID, so each store group receives only its own
             // messages.
-            var mqttSubscribeOptions = new MqttFactory().CreateSubscribeOptionsBuilder().WithTopicFilter(f => { f.WithTopic(_Topc_Get_xxx + _SM_GID); }).Build();
+            var mqttSubscribeOptions = new MqttFactory().CreateSubscribeOptionsBuilder().WithTopicFilter(f => { f.WithTopic(_Topic_Get + _SM_GID); }).Build();
             return mqttClient.SubscribeAsync(mqttSubscribeOptions, System.Threading.CancellationToken.None);
         }
         #endregion 连接消息服务器
@@ -245,7 +242,7 @@ namespace Drasavan.CSmartDevice.BLL
             {
                 var applicationMessage = new MqttApplicationMessageBuilder()
                        .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce)
-                       .WithTopic(_Topc_Sent_Client_V7)
+                       .WithTopic(_Topic_Sent_Client_V7)
                        .WithPayload(msg)
                        .Build();
 
@@ -258,7 +255,7 @@ namespace Drasavan.CSmartDevice.BLL
                 }
                 else
                 {
-                    string exMsg = "发布消息失败。主题：" + _Topc_Sent_Client_V7 + ",内容：" + msg + ",失败原因" + result.ReasonCode.ToString();
+                    string exMsg = "发布消息失败。主题：" + _Topic_Sent_Client_V7 + ",内容：" + msg + ",失败原因" + result.ReasonCode.ToString();
                     CommFun.Instance().Info(exMsg);
                     // A non-success reason code is logged and then thrown, so callers see failure
                     // as an exception rather than a false return.
