@@ -467,11 +467,11 @@ namespace CMemberCash
                 code = code.PadLeft(7, '0');
                 string price = priceList[i].ToString();
                 price = price.PadLeft(6, '0');
-                string piece = "0";
+                string productType = "0";
                 string Reserved = "00000000000000000000000000";
-                string barcode = "00000";
-                string labelChannel = "00";
-                string shipTime = "00000000000000000000000000";
+                string printTimes = "00000";
+                string printPos = "00";
+                string picInfo = "00000000000000000000000000";
                 string textline = "##" + nameList[i] + "##" + nameList[i] + "##" + nameList[i];
 
                 // Names longer than 12 characters abort the whole batch with 410. Length is
@@ -483,7 +483,7 @@ namespace CMemberCash
                     return 410;
                 }
 
-                string content = header + plu + code + price + piece + Reserved + barcode + labelChannel + shipTime + textline;
+                string content = header + plu + code + price + productType + Reserved + printTimes + printPos + picInfo + textline;
                 sw4.WriteLine(content);
             }
             sw4.Flush();
