@@ -221,14 +221,14 @@ namespace CMemberCash.BLL
         /// <param name="tempPath"></param>
         private void GetAllFiles(string tempPath)
         {
-            string[] temp = Directory.GetFiles(tempPath);
-            foreach (string s in temp)
+            string[] files = Directory.GetFiles(tempPath);
+            foreach (string s in files)
             {
                 _files.Add(s);
             }
 
-            string[] temp1 = Directory.GetDirectories(tempPath);
-            foreach (string s in temp1)
+            string[] directories = Directory.GetDirectories(tempPath);
+            foreach (string s in directories)
             {
                 GetAllFiles(s);
             }
